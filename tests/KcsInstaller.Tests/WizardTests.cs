@@ -91,7 +91,7 @@ namespace KcsInstaller.Tests
             Assert.True(Installs64Bit());
 
             WritePe(exe, 0x014c);
-            SetMachine(@"SOFTWARE\Microsoft\Office\16.0\Excel\InstallRoot", "Path", _dataDir);
+            SetMachine(machine + @"\16.0\Excel\InstallRoot", "Path", _dataDir);
             SetMachine(machine + @"\ClickToRun\Configuration", "Platform", "x64");
             Assert.False(Installs64Bit());
         }
