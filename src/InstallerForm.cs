@@ -80,10 +80,9 @@ namespace KcsInstaller
                 {
                     if (s != null) _appIcon = new Icon(s);
                 }
-                using (var s = asm.GetManifestResourceStream("app.logo.png"))
-                {
-                    if (s != null) _appLogo = Image.FromStream(s);
-                }
+                // The image reads from its stream for as long as it lives, so the stream stays open.
+                var logo = asm.GetManifestResourceStream("app.logo.png");
+                if (logo != null) _appLogo = Image.FromStream(logo);
             }
             catch { }
         }
@@ -98,6 +97,9 @@ namespace KcsInstaller
             Font = new Font("Segoe UI", 9F);
             BackColor = SystemColors.Control;
             if (_appIcon != null) Icon = _appIcon;
+            // Cancel is disabled on the progress page, and the window's close button is held
+            // back there too, until the routine reaches the finish page.
+            FormClosing += (s, e) => e.Cancel = GetPages()[_currentPage] == _pageProgress;
 
             BuildFooter();
             BuildPageWelcome();

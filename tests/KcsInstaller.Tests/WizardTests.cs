@@ -62,8 +62,15 @@ namespace KcsInstaller.Tests
             Click(form, "Tiếp theo >");
             Assert.False(Find<Button>(form, "Cài đặt").Enabled);
             Find<CheckBox>(form, "Tôi đồng ý với các điều khoản sử dụng").Checked = true;
-            Click(form, "Cài đặt");
+            using (var timer = new Timer { Interval = 200 })
+            {
+                // The window's close button, pressed once while the files are being written.
+                timer.Tick += (s, e) => { timer.Stop(); form.Close(); };
+                timer.Start();
+                Click(form, "Cài đặt");
+            }
 
+            Assert.False(form.IsDisposed);
             Assert.True(Shown(form, "Hoàn tất"));
             var payload = typeof(InstallerForm).Assembly.GetManifestResourceNames()
                 .Where(n => n.StartsWith("payload.")).ToList();
