@@ -892,9 +892,9 @@ namespace KcsInstaller
                     // first free slot is taken. If OPEN through OPEN30 are all in use, keyName
                     // stays "OPEN" and that existing entry is overwritten.
                     string keyName = "OPEN";
-                    for (int ii = 0; ii <= 30; ii++)
+                    for (int slot = 0; slot <= 30; slot++)
                     {
-                        string candidate = ii == 0 ? "OPEN" : "OPEN" + ii;
+                        string candidate = slot == 0 ? "OPEN" : "OPEN" + slot;
                         if (key.GetValue(candidate) == null)
                         {
                             keyName = candidate;
@@ -1003,20 +1003,20 @@ namespace KcsInstaller
 
             // OpenSubKey returns null when the key is absent, hence the null-conditional reads; a
             // missing or unexpected value simply moves on to the next check.
-            using (var ctk = Registry.LocalMachine.OpenSubKey(
+            using (var clickToRunKey = Registry.LocalMachine.OpenSubKey(
                 @"Software\Microsoft\Office\ClickToRun\Configuration"))
             {
-                string platform = ctk?.GetValue("Platform") as string;
+                string platform = clickToRunKey?.GetValue("Platform") as string;
                 if (platform == "x64") { method = "ClickToRun x64"; return true;  }
                 if (platform == "x86") { method = "ClickToRun x86"; return false; }
             }
 
             foreach (string ver in new[] { "16.0", "15.0", "14.0" })
             {
-                using (var ok = Registry.LocalMachine.OpenSubKey(
+                using (var outlookKey = Registry.LocalMachine.OpenSubKey(
                     @"Software\Microsoft\Office\" + ver + @"\Outlook"))
                 {
-                    string bitness = ok?.GetValue("Bitness") as string;
+                    string bitness = outlookKey?.GetValue("Bitness") as string;
                     if (bitness == "x64") { method = "Outlook x64"; return true;  }
                     if (bitness == "x86") { method = "Outlook x86"; return false; }
                 }
