@@ -84,22 +84,22 @@ namespace KcsInstaller.Tests
         [Fact]
         public void BitnessComesFromExeHeaderThenClickToRunThenOutlook()
         {
-            const string machine = @"Software\Microsoft\Office";
+            const string office = @"Software\Microsoft\Office";
             string exe = Path.Combine(_dataDir, "EXCEL.EXE");
 
             WritePe(exe, 0x8664);
             SetMachine(@"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\excel.exe", "", exe);
             Assert.True(Installs64Bit());
 
-            SetMachine(machine + @"\ClickToRun\Configuration", "Platform", "x64");
+            SetMachine(office + @"\ClickToRun\Configuration", "Platform", "x64");
             Assert.True(Installs64Bit());
 
-            SetMachine(machine + @"\16.0\Outlook", "Bitness", "x64");
+            SetMachine(office + @"\16.0\Outlook", "Bitness", "x64");
             Assert.True(Installs64Bit());
 
             WritePe(exe, 0x014c);
-            SetMachine(machine + @"\16.0\Excel\InstallRoot", "Path", _dataDir);
-            SetMachine(machine + @"\ClickToRun\Configuration", "Platform", "x64");
+            SetMachine(office + @"\16.0\Excel\InstallRoot", "Path", _dataDir);
+            SetMachine(office + @"\ClickToRun\Configuration", "Platform", "x64");
             Assert.False(Installs64Bit());
         }
 
